@@ -128,7 +128,7 @@ namespace InstallCustomActionZbr
             string toSonyFolder = getProgramFilesSonyDir();
             // Skip when the source viewer folder already is the destination; otherwise the delete
             // below would remove the files before they are copied.
-            if (srcSonyFolder != Path.Combine(toSonyFolder, "viewer"))
+            if (!string.Equals(srcSonyFolder, Path.Combine(toSonyFolder, "viewer"), StringComparison.OrdinalIgnoreCase))
             {
                 if (Directory.Exists(toSonyFolder))
                 {
@@ -163,6 +163,7 @@ namespace InstallCustomActionZbr
                     string srcDir = Path.Combine(parentAssemblyPath, "plugin");
                     string srcPlugin = Path.Combine(srcDir, @"SRDPluginZbrush");
                     string srcPluginZsc = Path.Combine(srcDir, @"SRDPluginZbrush.zsc");
+                    bool allCopied = true;
                     foreach (var dstParentDir in installDirectories)
                     {
                         string dstDir = Path.Combine(dstParentDir, @"ZStartup\ZPlugs64");
@@ -192,17 +193,17 @@ namespace InstallCustomActionZbr
                         {
                             copyDirectory(srcPlugin, dstPlugin, true);
                             // File.Copy does not overwrite, so this depends on the earlier delete
-                            // of dstPluginZsc; a failure here is swallowed and the next install
+                            // of dstPluginZsc; a failure here is recorded and the next install
                             // directory is still processed.
                             File.Copy(srcPluginZsc, dstPluginZsc);
                         }
-                        catch (Exception) { }
+                        catch (Exception) { allCopied = false; }
                     }
                     try
                     {
                         // The plugin source is removed only after every install directory has had
-                        // its copy, since each loop pass reads from it.
-                        Directory.Delete(srcDir, true);
+                        // its copy, since each loop pass reads from it; it is kept when a copy failed.
+                        if (allCopied) Directory.Delete(srcDir, true);
                     }
                     catch (Exception) { }
                 }
@@ -249,7 +250,7 @@ namespace InstallCustomActionZbr
             var srcSonyFolder = System.IO.Path.Combine(parentAssemblyPath, "viewer");
             // Same guard as in Commit: when the viewer was run in place from the destination
             // folder, this step leaves it alone.
-            if (Directory.Exists(toSonyFolder) && srcSonyFolder != Path.Combine(toSonyFolder, "viewer"))
+            if (Directory.Exists(toSonyFolder) && !string.Equals(srcSonyFolder, Path.Combine(toSonyFolder, "viewer"), StringComparison.OrdinalIgnoreCase))
             {
                 try
                 {
