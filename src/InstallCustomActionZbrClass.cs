@@ -112,14 +112,14 @@ namespace InstallCustomActionZbr
             // and plugin folders.
             string leafAssemblyPath = System.IO.Directory.GetParent(Context.Parameters["AssemblyPath"]).FullName;
             string parentAssemblyPath = System.IO.Directory.GetParent(leafAssemblyPath).FullName;
-            string jsonFile = @"InstallCustomActionZbr.InstallState";
-            string jsonFileFull = Path.Combine(leafAssemblyPath, jsonFile);
+            string stateFile = @"InstallCustomActionZbr.InstallState";
+            string stateFileFull = Path.Combine(leafAssemblyPath, stateFile);
             // The saved installer state file is removed here; a failure to delete it is ignored.
-            if (File.Exists(jsonFileFull))
+            if (File.Exists(stateFileFull))
             {
                 try
                 {
-                    File.Delete(jsonFileFull);
+                    File.Delete(stateFileFull);
                 }
                 catch (Exception) { }
             }
