@@ -215,15 +215,15 @@ namespace InstallCustomActionZbr
             base.Rollback(state);
             string leafAssemblyPath = System.IO.Directory.GetParent(Context.Parameters["AssemblyPath"]).FullName;
             // Rollback deletes the whole package root, two levels above the assembly path.
-            string pluginDir = System.IO.Directory.GetParent(leafAssemblyPath).FullName; 
-            if (Directory.Exists(pluginDir))
+            string parentAssemblyPath = System.IO.Directory.GetParent(leafAssemblyPath).FullName; 
+            if (Directory.Exists(parentAssemblyPath))
             {
                 try
                 {
-                    Directory.Delete(pluginDir, true);
+                    Directory.Delete(parentAssemblyPath, true);
                     // A non-recursive delete removes the parent only if it is empty; otherwise it
                     // throws and the catch ignores it.
-                    Directory.Delete(System.IO.Directory.GetParent(pluginDir).FullName, false);
+                    Directory.Delete(System.IO.Directory.GetParent(parentAssemblyPath).FullName, false);
                 }
                 catch (Exception) { }
             }
